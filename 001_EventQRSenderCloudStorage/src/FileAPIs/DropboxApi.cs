@@ -1,5 +1,4 @@
 using Dropbox.Api;
-using Dropbox.Api.FileProperties;
 using Dropbox.Api.Files;
 using Dropbox.Api.Sharing;
 using EventQRSender.CloudStorage.Entities;
