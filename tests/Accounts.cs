@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -57,6 +58,19 @@ namespace EventQRSender.Tests
         public static string NewLocalFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Root, "local", Guid.NewGuid().ToString("N"))).FullName;
+        }
+
+        /// <summary>
+        /// Empties the Dropbox app key and secret in the config file, where the key dialog saves them
+        /// (Mono saves no removal there).
+        /// </summary>
+        public static void ClearDropboxKeys()
+        {
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            foreach (var key in new[] {"DropboxAppKey", "DropboxAppSecret"})
+                if (config.AppSettings.Settings[key] != null)
+                    config.AppSettings.Settings[key].Value = string.Empty;
+            config.Save(ConfigurationSaveMode.Modified);
         }
 
         public static void WaitUntil(Func<bool> condition)

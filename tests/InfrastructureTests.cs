@@ -86,6 +86,7 @@ namespace EventQRSender.Tests
         [Fact]
         public async Task OAuth_WithoutAppKeyAndSecret_ThrowsInvalidOperation()
         {
+            Accounts.ClearDropboxKeys();
             await Assert.ThrowsAsync<InvalidOperationException>(() => new DropboxCloudService(_database).AuthenticateWithOAuthAsync());
         }
     }

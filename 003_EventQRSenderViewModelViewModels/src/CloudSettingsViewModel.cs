@@ -2,13 +2,11 @@ using EventQRSender.Common.Domain;
 using EventQRSender.Infrastructure.Services.Interfaces;
 using EventQRSender.ViewModel.Interfaces;
 using EventQRSender.ViewModel.ViewModels.Interfaces;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Prism.Commands;
 using Prism.Ioc;
 using Prism.Mvvm;
 using Prism.Regions;
 using Prism.Services.Dialogs;
-using QRCoder;
 using System;
 using System.Drawing.Imaging;
 using System.Threading.Tasks;
@@ -190,7 +188,9 @@ namespace EventQRSender.ViewModel.ViewModels
 
         private async Task InitCloudStorageViewModel()
         {
-            
+            CloudKind = await _cloudService.GetCloudeKind() ?? CloudKind.None;
+            DropboxIsChecked = CloudKind == CloudKind.Dropbox;
+            MegaIsChecked = CloudKind == CloudKind.Mega;
         }
 
         #region INavigationAware

@@ -32,8 +32,10 @@ namespace EventQRSender.Infrastructure.Services
         /// </summary>
         public async Task<string> AuthenticateWithOAuthAsync()
         {
-            var appKey = ConfigurationManager.AppSettings["DropboxAppKey"];
-            var appSecret = ConfigurationManager.AppSettings["DropboxAppSecret"];
+            // Read from the config file itself, where the key dialog has just saved them.
+            var settings = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings;
+            var appKey = settings["DropboxAppKey"]?.Value;
+            var appSecret = settings["DropboxAppSecret"]?.Value;
             if (string.IsNullOrEmpty(appKey) || string.IsNullOrEmpty(appSecret))
                 throw new InvalidOperationException("DropboxAppKey and DropboxAppSecret are not configured");
 

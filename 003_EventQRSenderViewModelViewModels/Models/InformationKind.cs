@@ -1,0 +1,8 @@
+namespace EventQRSender.ViewModel.Models
+{
+    public enum InformationKind
+    {
+        Success,
+        Error
+    }
+}
