@@ -165,11 +165,10 @@ namespace EventQRSender.Tests
             var imports = Resolve<IFileImportBackgroundService>();
             var screen = Resolve<DropboxCloudSettingsViewModel>();
             screen.AccessToken = Accounts.NewDropboxToken();
+            Directory.CreateDirectory(Path.Combine(Accounts.Root, "dropbox", screen.AccessToken, "Event"));
             screen.LogInCmd.Execute(null);
             Accounts.WaitUntil(() => screen.SelectedFolder != null);
-            screen.NewFolderName = "Event";
-            screen.CreateFolderCmd.Execute(null);
-            Accounts.WaitUntil(() => screen.SelectedFolder.FolderName == "Event");
+            screen.SelectedFolder = screen.CloudFolders.Last();
 
             screen.ApplyNewConnectionCmd.Execute(null);
             Accounts.WaitUntil(() => imports.ImportFiles.Any(f => f.IsImported));

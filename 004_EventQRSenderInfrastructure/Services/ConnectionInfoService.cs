@@ -3,13 +3,15 @@ using EventQRSender.CloudStorage.CloudClients;
 using EventQRSender.CloudStorage.Exceptions;
 using EventQRSender.Common.Domain;
 using EventQRSender.Infrastructure.Database;
+using EventQRSender.Infrastructure.Services.Interfaces;
 
 namespace EventQRSender.Infrastructure.Services
 {
     /// <summary>
     /// Keeps one provider's connection in the Setting table under the name of its type.
     /// </summary>
-    public abstract class ConnectionInfoService<TConnectionInfo> where TConnectionInfo : FolderConnectionInfo, new()
+    public abstract class ConnectionInfoService<TConnectionInfo> : IConnectionInfoService<TConnectionInfo>
+        where TConnectionInfo : FolderConnectionInfo, new()
     {
         private readonly SettingsDatabase _database;
 

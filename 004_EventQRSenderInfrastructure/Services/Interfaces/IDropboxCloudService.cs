@@ -4,17 +4,8 @@ using EventQRSender.Common.Domain;
 
 namespace EventQRSender.Infrastructure.Services.Interfaces
 {
-    public interface IDropboxCloudService
+    public interface IDropboxCloudService : IConnectionInfoService<DropboxConnectionInfo>
     {
-        /// <summary>
-        /// The stored connection; an empty one when nothing is stored.
-        /// </summary>
-        Task<DropboxConnectionInfo> GetConnectionInfo();
-
-        Task UpdateConnectionInfo(DropboxConnectionInfo connectionInfo);
-
-        Task UpdateFolderId(string folderId);
-
         /// <summary>
         /// A signed-in client, or null when the sign-in fails.
         /// </summary>
