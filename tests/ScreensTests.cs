@@ -49,7 +49,7 @@ namespace EventQRSender.Tests
             var folder = Accounts.NewLocalFolder();
             foreach (var fileName in fileNames)
                 File.WriteAllText(Path.Combine(folder, fileName), fileName);
-            Resolve<SettingsDatabase>();
+            Resolve<SettingsDatabase>(); // creates the tables
             using (var connection = new SqliteConnection("Data Source=" + _databasePath))
             {
                 connection.Open();

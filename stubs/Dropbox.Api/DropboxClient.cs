@@ -115,21 +115,25 @@ namespace Dropbox.Api
 
         private readonly string _root;
         private readonly string _token;
+        private readonly string _folder;
 
         public Account(string token)
         {
             _token = token ?? string.Empty;
             _root = Environment.GetEnvironmentVariable("DROPBOX_STUB_ROOT") ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dropbox-stub");
+            _folder = System.IO.Path.Combine(_root, _token);
         }
 
+        /// <summary>
+        /// The account's folder; fails with AuthException when the token names none.
+        /// </summary>
         public string Folder
         {
             get
             {
-                var folder = System.IO.Path.Combine(_root, _token);
-                if (_token.Length == 0 || !Directory.Exists(folder))
+                if (_token.Length == 0 || !Directory.Exists(_folder))
                     throw new AuthException("invalid_access_token");
-                return folder;
+                return _folder;
             }
         }
 
@@ -164,7 +168,7 @@ namespace Dropbox.Api
 
         public string PathLower(string local)
         {
-            return "/" + local.Substring(Folder.Length).Trim('/').ToLowerInvariant();
+            return "/" + local.Substring(_folder.Length).Trim('/').ToLowerInvariant();
         }
 
         public static ApiException<TError> NotFound<TError>(TError error, string path)
