@@ -73,6 +73,12 @@ namespace EventQRSender.Tests
             Assert.Empty(await api.GetFiles());
             api.UpdateFolderToWorkWith(created);
             Assert.Equal("in-event.txt", (await api.GetFiles()).Single().Name);
+
+            // Names used elsewhere: no file of the folder is "Event", and no folder is "in-event.txt".
+            await api.DeleteAsync("Event");
+            Assert.Equal("in-event.txt", (await api.GetFiles()).Single().Name);
+            await api.CreateFolder("in-event.txt");
+            Assert.Equal(new[] {"Event", "in-event.txt"}, (await api.GetAllFolders()).Skip(1).Select(f => f.Name).OrderBy(n => n));
         }
 
         [Theory]

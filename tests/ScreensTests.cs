@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using EventQRSender.Common.Domain;
 using EventQRSender.CultureLocalization;
@@ -64,9 +65,9 @@ namespace EventQRSender.Tests
 
         private class CancelCounter : IFileImportBackgroundService
         {
-            public int Cancelled;
+            public int Cancelled, Continued;
             public IReadOnlyList<ImportFile> ImportFiles => new ImportFile[0];
-            public Task ContinueProcessingAsync() => Task.CompletedTask;
+            public Task ContinueProcessingAsync() => Task.FromResult(Continued++);
             public void CancelAllTasks() => Cancelled++;
             public Task ClearStatusesAndRerunCurrentImport() => Task.CompletedTask;
         }
@@ -87,17 +88,20 @@ namespace EventQRSender.Tests
         }
 
         [Fact]
-        public void SettingsPage_UncheckingTheShownProvider_CancelsItsImports()
+        public async Task SettingsPage_SwitchingProvider_CancelsTheShownOnesImports_WhichResumeWhenTheActiveOneIsShown()
         {
             var imports = new CancelCounter();
             _container.RegisterInstance<IFileImportBackgroundService>(imports);
+            await StoreDropbox(Accounts.NewDropboxToken());
             var page = Resolve<CloudSettingsViewModel>();
 
             page.DropboxIsChecked = true;
+            Accounts.WaitUntil(() => imports.Continued == 1);
             page.MegaIsChecked = true;
-            Assert.Equal(0, imports.Cancelled);
-            page.MegaIsChecked = false;
             Assert.Equal(1, imports.Cancelled);
+            page.DropboxIsChecked = true;
+            Assert.Equal(2, imports.Cancelled);
+            Accounts.WaitUntil(() => imports.Continued >= 2);
         }
 
         [Fact]
@@ -155,6 +159,11 @@ namespace EventQRSender.Tests
             Assert.True(Directory.Exists(Path.Combine(Accounts.Root, "dropbox", screen.AccessToken, "Event")));
             screen.NewFolderName = "event";
             Assert.False(screen.CreateFolderCmd.CanExecute(null));
+
+            Directory.Delete(Path.Combine(Accounts.Root, "dropbox", screen.AccessToken), true);
+            screen.NewFolderName = "Other";
+            screen.CreateFolderCmd.Execute(null);
+            Accounts.WaitUntil(() => _shared.InformationMessage == "invalid_access_token");
         }
 
         [Fact]
@@ -252,8 +261,10 @@ namespace EventQRSender.Tests
         {
             Accounts.ClearDropboxKeys();
             var opened = 0;
+            var commandThread = Thread.CurrentThread;
             ((DialogService) Resolve<IDialogService>()).User = dialog =>
             {
+                Assert.Same(commandThread, Thread.CurrentThread);
                 opened++;
                 var keys = (DropboxOAuthSetupViewModel) dialog;
                 keys.AppKey = "key";

@@ -79,13 +79,13 @@ namespace EventQRSender.ViewModel.ViewModels
                 {
                     if (value)
                     {
+                        // Dropbox is unchecked while its model is still shown, so its imports are
+                        // cancelled before the model is replaced.
+                        this.DropboxIsChecked = false;
                         CloudStorageViewModel = _containerProvider.Resolve<MegaCloudSettingViewModel>();
                         // Runs on the thread pool without being awaited; the setter returns before
                         // the settings finish loading.
                         Task.Run(async () => await CloudStorageViewModel.OnLoad());
-                        // The model is replaced before Dropbox is unchecked, so the Dropbox
-                        // setter's type check sees the Mega model.
-                        this.DropboxIsChecked = false;
                     }
                     else
                     {
@@ -113,11 +113,10 @@ namespace EventQRSender.ViewModel.ViewModels
                 {
                     if (value)
                     {
+                        // Mega is unchecked while its model is still shown.
+                        this.MegaIsChecked = false;
                         CloudStorageViewModel = _containerProvider.Resolve<DropboxCloudSettingsViewModel>();
                         Task.Run(async () => await CloudStorageViewModel.OnLoad());
-                        // The model is replaced before Mega is unchecked, so the Mega setter's
-                        // type check sees the Dropbox model.
-                        this.MegaIsChecked = false;
                     }
                     else
                     {

@@ -106,18 +106,22 @@ namespace EventQRSender.ViewModel.ViewModels
         /// </summary>
         public ICommand CreateFolderCmd => _createFolderCmd ?? (_createFolderCmd = new DelegateCommand(async () =>
         {
-            var newFolders = await CloudApi.CreateFolder(NewFolderName);
-
-            // The new folder becomes the selection but is stored only on Apply.
-            SelectedFolder = new FolderConnectionInfo
+            // A failure is shown as a message rather than escaping the command.
+            await _applicationTaskUtility.ExecuteFetchDataAsync(async () =>
             {
-                FolderId = newFolders.Id,
-                FolderName = newFolders.Name
-            };
+                var newFolders = await CloudApi.CreateFolder(NewFolderName);
 
-            CloudFolders.Add(SelectedFolder);
-            // Clearing the name disables the command until another name is typed.
-            NewFolderName = string.Empty;
+                // The new folder becomes the selection but is stored only on Apply.
+                SelectedFolder = new FolderConnectionInfo
+                {
+                    FolderId = newFolders.Id,
+                    FolderName = newFolders.Name
+                };
+
+                CloudFolders.Add(SelectedFolder);
+                // Clearing the name disables the command until another name is typed.
+                NewFolderName = string.Empty;
+            });
         }, () => !string.IsNullOrEmpty(NewFolderName)
                 && CloudApi != null
                 && CloudFolders != null
@@ -152,6 +156,12 @@ namespace EventQRSender.ViewModel.ViewModels
                     }
                 });
             });
+            // Imports cancelled while another provider was shown resume once the active
+            // connection is restored.
+            if (CloudApi != null && FileImportBackgroundService != null)
+            {
+                await _applicationTaskUtility.ExecuteFetchDataAsync(FileImportBackgroundService.ContinueProcessingAsync);
+            }
         }
 
         /// <summary>
@@ -416,12 +426,11 @@ namespace EventQRSender.ViewModel.ViewModels
             var parameters = new DialogParameters();
             var result = ButtonResult.Cancel; // По умолчанию отменяем
             
-            await Task.Run(() =>
+            // Shown on the calling thread, the UI thread that ran the command; a window can't be
+            // made on the thread pool.
+            _dialogService.ShowDialog("DropboxOAuthSetupDialogView", parameters, (dialogResult) =>
             {
-                _dialogService.ShowDialog("DropboxOAuthSetupDialogView", parameters, (dialogResult) =>
-                {
-                    result = dialogResult.Result;
-                });
+                result = dialogResult.Result;
             });
             
             return result;

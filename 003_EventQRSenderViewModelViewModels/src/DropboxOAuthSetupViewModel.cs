@@ -1,3 +1,5 @@
+using EventQRSender.ViewModel.Interfaces;
+using EventQRSender.ViewModel.Models;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Services.Dialogs;
@@ -6,6 +8,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
+using Unity;
 
 namespace EventQRSender.ViewModel.ViewModels
 {
@@ -18,6 +21,9 @@ namespace EventQRSender.ViewModel.ViewModels
         private string _appKey;
         private string _appSecret;
         private string _title = "Настройка Dropbox OAuth";
+
+        [Dependency]
+        public IApplicationTaskUtility _applicationTaskUtility;
 
         public string AppKey 
         { 
@@ -80,8 +86,12 @@ namespace EventQRSender.ViewModel.ViewModels
                 // Закрываем диалог с результатом OK
                 RequestClose?.Invoke(new DialogResult(ButtonResult.OK));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The dialog stays open and tells that nothing was stored.
+                _applicationTaskUtility.ShowInformationMessage(
+                    "Не удалось сохранить ключи Dropbox: " + ex.Message,
+                    InformationKind.Error);
             }
         }
 

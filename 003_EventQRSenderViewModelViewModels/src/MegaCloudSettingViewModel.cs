@@ -70,14 +70,17 @@ namespace EventQRSender.ViewModel.ViewModels
 
         public ICommand CreateFolderCmd => _createFolderCmd ?? (_createFolderCmd = new DelegateCommand(async () =>
         {
-            var newFolder = await CloudApi.CreateFolder(NewFolderName);
-            SelectedFolder = new FolderConnectionInfo
+            await _applicationTaskUtility.ExecuteFetchDataAsync(async () =>
             {
-                FolderId = newFolder.Id,
-                FolderName = newFolder.Name
-            };
-            CloudFolders.Add(SelectedFolder);
-            NewFolderName = string.Empty;
+                var newFolder = await CloudApi.CreateFolder(NewFolderName);
+                SelectedFolder = new FolderConnectionInfo
+                {
+                    FolderId = newFolder.Id,
+                    FolderName = newFolder.Name
+                };
+                CloudFolders.Add(SelectedFolder);
+                NewFolderName = string.Empty;
+            });
         }, () => !string.IsNullOrEmpty(NewFolderName)
                 && CloudApi != null
                 && CloudFolders != null
@@ -94,7 +97,8 @@ namespace EventQRSender.ViewModel.ViewModels
 
         /// <summary>
         /// Restores the stored login; the connection and client only while Mega is the active kind.
-        /// Any failure leaves an empty connection and no client.
+        /// Any failure leaves an empty connection and no client. With a restored client, imports that
+        /// were cancelled while another provider was shown resume.
         /// </summary>
         public async Task OnLoad()
         {
@@ -127,6 +131,10 @@ namespace EventQRSender.ViewModel.ViewModels
                     CloudApi = null;
                 }
             }));
+            if (CloudApi != null && FileImportBackgroundService != null)
+            {
+                await _applicationTaskUtility.ExecuteFetchDataAsync(FileImportBackgroundService.ContinueProcessingAsync);
+            }
         }
 
         /// <summary>

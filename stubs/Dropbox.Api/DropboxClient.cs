@@ -191,7 +191,6 @@ namespace Dropbox.Api
                 Name = info.Name,
                 PathLower = pathLower,
                 Id = "id:" + Hash(pathLower),
-                ClientModified = info.LastWriteTimeUtc,
                 ServerModified = info.LastWriteTimeUtc,
                 Size = (ulong) info.Length,
                 MediaInfo = includeMediaInfo && isMedia

@@ -25,7 +25,6 @@ namespace Dropbox.Api.Files
     public class FileMetadata : Metadata
     {
         public string Id { get; internal set; }
-        public DateTime ClientModified { get; internal set; }
         public DateTime ServerModified { get; internal set; }
         public ulong Size { get; internal set; }
         public MediaInfo MediaInfo { get; internal set; }

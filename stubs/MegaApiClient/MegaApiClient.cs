@@ -1,6 +1,7 @@
 // Stand-in for the MegaApiClient package and the Mega server behind it: each account is a folder
 // named by its login under MEGA_STUB_ROOT (default: <temp>/mega-stub), its password is the text of
-// <login>.password beside it, and every call works on the real files in that folder.
+// <login>.password beside it, deleted nodes go to <login>.trash, and every call works on the real
+// files in that folder.
 // MEGA_STUB_QUOTA sets the space of an account in bytes.
 using System;
 using System.Collections.Generic;
@@ -106,7 +107,9 @@ namespace CG.Web.MegaApiClient
 
         public Task DeleteAsync(Node node, bool moveToTrash = true)
         {
-            if (node.Type == NodeType.File)
+            if (moveToTrash)
+                Directory.Move(node.LocalPath, Path.Combine(Directory.CreateDirectory(Folder + ".trash").FullName, Guid.NewGuid().ToString("N") + "-" + node.Name));
+            else if (node.Type == NodeType.File)
                 File.Delete(node.LocalPath);
             else
                 Directory.Delete(node.LocalPath, true);

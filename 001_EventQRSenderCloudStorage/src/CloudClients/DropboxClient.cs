@@ -83,7 +83,7 @@ namespace EventQRSender.CloudStorage.CloudClients
             {
                 throw new LoginFailedException(exception);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (!(exception is LoginFailedException))
             {
                 throw new LoginFailedException(exception);
             }

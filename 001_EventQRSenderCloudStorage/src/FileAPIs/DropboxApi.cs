@@ -135,13 +135,18 @@ namespace EventQRSender.CloudStorage.FileAPIs
             var response = await _client.Files
                 .ListFolderAsync(new ListFolderArg(string.Empty)); //string.Empty for root path
 
-            // The first entry is always the root. Only top-level folders follow it, and only the
-            // first result page is read.
+            // The first entry is always the root. Only top-level folders follow it, from every
+            // result page.
             var result = new List<Folder>
             {
                 new Folder(string.Empty, RootId, true)
             };
             result.AddRange(response.Entries.Where(a => a.IsFolder).Select(a => new Folder(a.Name, a.PathLower, false)));
+            while (response.HasMore)
+            {
+                response = await _client.Files.ListFolderContinueAsync(new ListFolderContinueArg(response.Cursor));
+                result.AddRange(response.Entries.Where(a => a.IsFolder).Select(a => new Folder(a.Name, a.PathLower, false)));
+            }
             return result;
         }
 
@@ -157,15 +162,14 @@ namespace EventQRSender.CloudStorage.FileAPIs
             // Media info is always requested here, whatever the argument is.
             var response = await _client.Files.ListFolderAsync(
                 new ListFolderArg(_folder.Id, includeMediaInfo: true));
-            // The first page takes ClientModified, while the continuation pages below take
-            // ServerModified.
+            // Every page takes ServerModified, as GetFileByName does.
             files.AddRange(response.Entries
                 .Where(a => a.IsFile).Select(a => a.AsFile).Select(a => new CloudFileMetadata
                 {
                     Name = a.Name,
                     WebPath = a.PathLower,
                     Id = a.Id,
-                    Created = a.ClientModified,
+                    Created = a.ServerModified,
                 }));
             // Dropbox pages its listings, so the cursor is followed until HasMore is false.
             while (response.HasMore)
@@ -203,8 +207,8 @@ namespace EventQRSender.CloudStorage.FileAPIs
             {
                 var response = await _client.Files.GetThumbnailV2Async(new PathOrLink.Path(Path.Combine(_folder.Id, fileName)),
                     ThumbnailFormat.Jpeg.Instance, ThumbnailSize.W480h320.Instance, ThumbnailMode.Strict.Instance);
-                var fileStream = await response.GetContentAsStreamAsync();
-                await fileStream.CopyToAsync(returnStream);
+                using (var fileStream = await response.GetContentAsStreamAsync())
+                    await fileStream.CopyToAsync(returnStream);
             }
             catch (ApiException<ThumbnailV2Error> e)
             {

@@ -44,11 +44,12 @@ namespace EventQRSender.CloudStorage.FileAPIs
         public override async Task DeleteAsync(string fileName)
         {
             var nodes = await _client.GetNodesAsync();
-            var nodeToDelete = nodes.FirstOrDefault(f => f.Name == fileName);
+            var nodeToDelete = nodes.FirstOrDefault(f =>
+                f.Type == NodeType.File && f.ParentId == _folder.Id && f.Name == fileName);
             if (nodeToDelete != null)
             {
-                // The false argument means the node is not moved to the trash first.
-                await _client.DeleteAsync(nodeToDelete, false);
+                // The true argument moves the node to the trash.
+                await _client.DeleteAsync(nodeToDelete, true);
             }
         }
 
@@ -62,10 +63,12 @@ namespace EventQRSender.CloudStorage.FileAPIs
 
             // Fractional progress is truncated to int, so 99.7 reports as 99.
             var decimalProgress = new Progress<double>(p => { progress?.Report((int) p); });
-            var dbStream = await _client.DownloadAsync(nodeToDownload, decimalProgress);
-            // The cancellation token is accepted but never passed on, so it cannot stop this
-            // transfer.
-            await dbStream.CopyToAsync(outputFileStream);
+            using (var dbStream = await _client.DownloadAsync(nodeToDownload, decimalProgress))
+            {
+                // The cancellation token is accepted but never passed on, so it cannot stop this
+                // transfer.
+                await dbStream.CopyToAsync(outputFileStream);
+            }
         }
 
         public override async Task UploadAsync(Stream fileStream, string fileName, IProgress<int> progress = null,
@@ -114,15 +117,15 @@ namespace EventQRSender.CloudStorage.FileAPIs
         public override async Task<Folder> CreateFolder(string folderName)
         {
             var nodes = await _client.GetNodesAsync();
-            // Any node with the same name, file or folder anywhere in the account, blocks
-            // creation.
-            var existingFolder = nodes.FirstOrDefault(a => a.Name == folderName);
+            var root = nodes.First(a => a.Type == NodeType.Root);
+            // A folder of that name under the root is returned as it is.
+            var existingFolder = nodes.FirstOrDefault(a =>
+                a.Type == NodeType.Directory && a.ParentId == root.Id && a.Name == folderName);
             if (existingFolder != null)
             {
-                throw new NotImplementedException();
+                return new Folder(existingFolder.Name, existingFolder.Id);
             }
 
-            var root = nodes.First(a => a.Type == NodeType.Root);
             // New folders are always created under the root, not the working folder.
             var newNode = await _client.CreateFolderAsync(folderName, root);
             return new Folder(newNode.Name, newNode.Id);
@@ -165,7 +168,8 @@ namespace EventQRSender.CloudStorage.FileAPIs
                 if (preview == null)
                     return;
 
-                await preview.CopyToAsync(returnStream);
+                using (preview)
+                    await preview.CopyToAsync(returnStream);
             }
             catch (ArgumentNullException exception)
             {
@@ -210,7 +214,7 @@ namespace EventQRSender.CloudStorage.FileAPIs
         public override async Task<CloudFileMetadata> GetFileByName(string fileName)
         {
             var nodes = await _client.GetNodesAsync();
-            // Unlike DeleteAsync, this lookup is limited to files in the working folder.
+            // Like DeleteAsync, this lookup is limited to files in the working folder.
             var result = nodes.FirstOrDefault(a =>
                 a.Type == NodeType.File && a.ParentId == _folder.Id && a.Name == fileName);
 
