@@ -74,7 +74,7 @@ namespace EventQRSender.CloudStorage.FileAPIs
                 var buffer = new byte[1024 * 1024];
                 using (var stream = await response.GetContentAsStreamAsync())
                 {
-                    var readBytes = stream.Read(buffer, 0, 1024 * 1024);
+                    var readBytes = stream.Read(buffer, 0, buffer.Length);
                     // This starts out of the 0..100 range so that the first computed value always
                     // differs and is reported.
                     ulong currentProgress = 101; //any number bigger than 100
@@ -92,7 +92,7 @@ namespace EventQRSender.CloudStorage.FileAPIs
                             currentProgress = newProgress;
                             progress?.Report((int)newProgress);
                         }
-                        readBytes = stream.Read(buffer, 0, 1024 * 1024);
+                        readBytes = stream.Read(buffer, 0, buffer.Length);
                     }
                 }
             }

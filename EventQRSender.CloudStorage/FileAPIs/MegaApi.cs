@@ -63,11 +63,11 @@ namespace EventQRSender.CloudStorage.FileAPIs
 
             // Fractional progress is truncated to int, so 99.7 reports as 99.
             var decimalProgress = new Progress<double>(p => { progress?.Report((int) p); });
-            using (var dbStream = await _client.DownloadAsync(nodeToDownload, decimalProgress))
+            using (var downloadStream = await _client.DownloadAsync(nodeToDownload, decimalProgress))
             {
                 // The cancellation token is accepted but never passed on, so it cannot stop this
                 // transfer.
-                await dbStream.CopyToAsync(outputFileStream);
+                await downloadStream.CopyToAsync(outputFileStream);
             }
         }
 
@@ -148,8 +148,8 @@ namespace EventQRSender.CloudStorage.FileAPIs
                     Id = a.Id,
                     WebPath = a.Id,
                     Created = a.CreationDate,
-                    IsVideo = a.FileAttributes?.FirstOrDefault(@as => @as.Type == FileAttributeType.Video) != null,
-                    IsPhoto = a.FileAttributes?.FirstOrDefault(hx => hx.Type == FileAttributeType.Preview) != null,
+                    IsVideo = a.FileAttributes?.FirstOrDefault(attribute => attribute.Type == FileAttributeType.Video) != null,
+                    IsPhoto = a.FileAttributes?.FirstOrDefault(attribute => attribute.Type == FileAttributeType.Preview) != null,
                 }));
             });
             return result;

@@ -109,13 +109,13 @@ namespace EventQRSender.ViewModel.ViewModels
             // A failure is shown as a message rather than escaping the command.
             await _applicationTaskUtility.ExecuteFetchDataAsync(async () =>
             {
-                var newFolders = await CloudApi.CreateFolder(NewFolderName);
+                var newFolder = await CloudApi.CreateFolder(NewFolderName);
 
                 // The new folder becomes the selection but is stored only on Apply.
                 SelectedFolder = new FolderConnectionInfo
                 {
-                    FolderId = newFolders.Id,
-                    FolderName = newFolders.Name
+                    FolderId = newFolder.Id,
+                    FolderName = newFolder.Name
                 };
 
                 CloudFolders.Add(SelectedFolder);
